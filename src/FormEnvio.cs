@@ -424,6 +424,8 @@ namespace EnvioCorreos_ProfFaltanCalifs
             defaultStyle.ForeColor = Color.Black;
             defaultStyle.SelectionBackColor = Color.Gainsboro;
             defaultStyle.SelectionForeColor = Color.Black;
+            // Mono paints cells with this style's own font and does not fill it from the grid.
+            defaultStyle.Font = grid.Font;
             grid.AlternatingRowsDefaultCellStyle = altStyle;
             grid.DefaultCellStyle = defaultStyle;
         }
