@@ -35,7 +35,8 @@ namespace SqlServerStandIn
             {
                 conexion.Open();
                 Ejecutar(conexion, "DROP DATABASE IF EXISTS " + _nombre + " WITH (FORCE)");
-                Ejecutar(conexion, "CREATE DATABASE " + _nombre);
+                // Spanish ordering, as the faculty's SQL Server collation sorts names.
+                Ejecutar(conexion, "CREATE DATABASE " + _nombre + " TEMPLATE template0 ENCODING 'UTF8' LOCALE_PROVIDER icu ICU_LOCALE 'es' LOCALE 'C.UTF-8'");
             }
             using (NpgsqlConnection conexion = new NpgsqlConnection(CadenaConexion))
             {

@@ -48,7 +48,7 @@ namespace SqlServerStandIn
                     if (tipo == 0x12) Enviar(RespuestaPrelogin());
                     else if (tipo == 0x10) Enviar(RespuestaLogin());
                     else if (tipo == 0x01) Enviar(Ejecutar(LeerLote(datos), new List<Parametro>(), false));
-                    else if (tipo == 0x03) Enviar(EjecutarRpc(datos));
+                    else if (tipo == 0x03) Enviar(EjecutarRpcSeguro(datos));
                     else if (tipo == 0x06) Enviar(Done(0xFD, 0x0020, 0));
                 }
             }
@@ -175,6 +175,19 @@ namespace SqlServerStandIn
             return Encoding.Unicode.GetString(datos, cabeceras, datos.Length - cabeceras);
         }
 
+        private byte[] EjecutarRpcSeguro(byte[] datos)
+        {
+            try
+            {
+                return EjecutarRpc(datos);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Error: " + ex.Message);
+                return Error(ex.Message, true);
+            }
+        }
+
         /// <summary>
         /// sp_executesql (procedure id 10) carries the statement, its parameter list and the values;
         /// any other name is a stored procedure kept from the schema script.
@@ -267,6 +280,19 @@ namespace SqlServerStandIn
                 if (bytes == null) parametro.Valor = DBNull.Value;
                 else if (binario) parametro.Valor = bytes;
                 else parametro.Valor = (tipo == 0xE7 || tipo == 0xEF ? Encoding.Unicode : Encoding.GetEncoding(1252)).GetString(bytes);
+            }
+            else if (tipo == 0x63 || tipo == 0x23 || tipo == 0x22)
+            {
+                // NTEXT, TEXT and IMAGE: a 4-byte maximum, the collation for the text ones, then a
+                // 4-byte length (all ones for NULL) and the bytes.
+                posicion += tipo == 0x22 ? 4 : 9;
+                int largo = BitConverter.ToInt32(datos, posicion);
+                posicion += 4;
+                parametro.Tipo = tipo == 0x22 ? NpgsqlDbType.Bytea : NpgsqlDbType.Text;
+                if (largo == -1) parametro.Valor = DBNull.Value;
+                else if (tipo == 0x22) parametro.Valor = datos.AsSpan(posicion, largo).ToArray();
+                else parametro.Valor = (tipo == 0x63 ? Encoding.Unicode : Encoding.GetEncoding(1252)).GetString(datos, posicion, largo);
+                if (largo > 0) posicion += largo;
             }
             else
             {
