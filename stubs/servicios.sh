@@ -36,7 +36,7 @@ if ! grep -q "correo.escuela.example" /etc/hosts; then
     echo "127.0.0.1 correo.escuela.example" >>/etc/hosts
 fi
 if ! puerto_abierto 25; then
-    mkdir -p "$RAIZ/stubs/buzon"
+    mkdir -p "$RAIZ/stubs/buzon/tmp" "$RAIZ/stubs/buzon/new" "$RAIZ/stubs/buzon/cur"
     nohup /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox "$RAIZ/stubs/buzon" >/tmp/correo-standin.log 2>&1 &
     esperar_puerto 25 /tmp/correo-standin.log
 fi
