@@ -5,17 +5,15 @@ set -e
 RAIZ="$(cd "$(dirname "$0")/.." && pwd)"
 bash "$RAIZ/stubs/servicios.sh"
 dotnet build -nologo -v q "$RAIZ/tests"
+PANTALLA=()
 if [ -z "$DISPLAY" ]; then
-    if [ ! -e /tmp/.X99-lock ]; then
-        Xvfb :99 -screen 0 1280x1024x24 >/dev/null 2>&1 &
-        sleep 2
-    fi
-    export DISPLAY=:99
+    PANTALLA=(xvfb-run -a -s "-screen 0 1280x1024x24")
 fi
 mkdir -p "$HOME/Desktop"
 PAQUETES="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
+rm -f /tmp/resultados-pruebas.xml
 set +e
-mono "$PAQUETES/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" "$RAIZ/tests/bin/Debug/net48/EnvioCorreos_ProfFaltanCalifs.Tests.dll" -xml /tmp/resultados-pruebas.xml
+"${PANTALLA[@]}" mono "$PAQUETES/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" "$RAIZ/tests/bin/Debug/net48/EnvioCorreos_ProfFaltanCalifs.Tests.dll" -xml /tmp/resultados-pruebas.xml
 RESULTADO=$?
 python3 - <<'PY'
 import xml.etree.ElementTree as ET
