@@ -224,12 +224,13 @@ namespace EnvioCorreos_ProfFaltanCalifs.Tests
                     Campo<DateTimePicker>(forma, "dateTimePickerFechaInscripcion").Value = new DateTime(2025, 2, 3);
                     Seleccionar(Campo<ComboBox>(forma, "comboBoxHoraInscripcion"), "14:00 hrs.");
                     DataGridView grid = Consultar(forma);
-                    Assert.Equal(new[] { "García López Ana", "Núñez Pérez Bruno", "Ortiz Ramos Carla" }, Columna(grid, "nombre_profesor"));
-                    Assert.Equal(new[] { "1", "1", "1" }, Columna(grid, "pendientes_texto"));
+                    Assert.Equal(new[] { "García López Ana", "Núñez Pérez Bruno", "Núñez Pérez Bruno", "Ortiz Ramos Carla" }, Columna(grid, "nombre_profesor"));
+                    Assert.Equal(new[] { "01", "02", "01", "02" }, Columna(grid, "clave_grupo"));
+                    Assert.Equal(new[] { "1", "1", "1", "1" }, Columna(grid, "pendientes_texto"));
                     Assert.Equal("Inscritos", grid.Columns["pendientes_texto"].HeaderText);
                     Assert.False(grid.Columns["desc_tipo_examen"].Visible);
-                    Assert.Equal(new[] { "ana.garcia@escuela.example", "bruno.nunez@escuela.example", "" }, Columna(grid, "email_jalvivio"));
-                    Assert.Equal("Grupos: 3   Profesores: 3   Alumnos: 3", Campo<Label>(forma, "labelResumen").Text);
+                    Assert.Equal(new[] { "ana.garcia@escuela.example", "bruno.nunez@escuela.example", "bruno.nunez@escuela.example", "" }, Columna(grid, "email_jalvivio"));
+                    Assert.Equal("Grupos: 4   Profesores: 3   Alumnos: 4", Campo<Label>(forma, "labelResumen").Text);
                 }
             });
         }

@@ -1,5 +1,5 @@
 -- Sample data for the SQL Server stand-in: one faculty, three cycles, four teachers, eight students,
--- enrollments on several dates and hours, final and partial grades, and title (type 3) and
+-- enrollments on several dates and hours (one at the moment the data is loaded, so today's list has it), final and partial grades, and title (type 3) and
 -- regularization (type 4) requests in March (3) and June (6).
 
 INSERT INTO dbo.Facultad (id_dependencia, nombre, Logotipo, parcialesxmateria) VALUES ('015', 'Facultad del Hábitat-Campus Centro', NULL, 3);
@@ -48,6 +48,7 @@ INSERT INTO dbo.AlumnosInscripciones (clave_unica, clave_ciclo_escolar, periodo,
 (3, '2024-2025', 'S2', 101, '01', '2025-02-03 14:30'),
 (7, '2024-2025', 'S2', 101, '02', '2025-01-10 10:00'),
 (8, '2024-2025', 'S2', 101, '02', '2025-01-10 10:00'),
+(6, '2024-2025', 'S2', 101, '02', CURRENT_TIMESTAMP),
 (1, '2024-2025', 'S2', 102, '01', '2025-01-12 10:00'),
 (4, '2024-2025', 'S2', 102, '01', '2025-02-04 08:15'),
 (2, '2024-2025', 'S2', 103, '02', '2025-01-11 12:00'),
@@ -63,6 +64,7 @@ INSERT INTO dbo.Kardex (clave_unica, clave_materia, clave_ciclo_escolar, periodo
 (2, 101, '2024-2025', 'S2', 1, NULL, ' ', 1),
 (7, 101, '2024-2025', 'S2', 1, NULL, '8', 1),
 (8, 101, '2024-2025', 'S2', 1, NULL, '10', 1),
+(6, 101, '2024-2025', 'S2', 1, NULL, '9', 1),
 (4, 102, '2024-2025', 'S2', 1, NULL, '7', NULL),
 (5, 103, '2024-2025', 'S2', 1, NULL, '6', 0),
 (6, 75501, '2024-2025', 'S2', 1, NULL, '8', 1),
@@ -78,6 +80,7 @@ INSERT INTO dbo.CalificacionesParciales (clave_unica, clave_materia, clave_grupo
 (4, 102, '01', '2024-2025', 'S2', 1, ''),
 (7, 101, '02', '2024-2025', 'S2', 1, '9'),
 (8, 101, '02', '2024-2025', 'S2', 1, '8'),
+(6, 101, '02', '2024-2025', 'S2', 1, '7'),
 (3, 75501, '01', '2024-2025', 'S2', 1, '9');
 
 INSERT INTO dbo.AlumnosExamenes (clave_unica, clave_ciclo_escolar, periodo, clave_materia, clave_grupo, rpe_profesor, clave_tipo_examen, mes, id_tipo_modalidad) VALUES
