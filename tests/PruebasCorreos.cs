@@ -65,7 +65,7 @@ namespace EnvioCorreos_ProfFaltanCalifs.Tests
                     FormEnvio forma = Abrir(null);
                     Consultar(forma);
                     Buzon.Vaciar();
-                    DateTime inicio = DateTime.Now.AddSeconds(-1);
+                    foreach (string anterior in Directory.GetFiles(ESCRITORIO, "ErroresEnvioCorreos_*.txt")) File.Delete(anterior);
                     Campo<Button>(forma, "buttonEnviarCorreos").PerformClick();
 
                     Assert.Contains("enviar correo a 3 profesor(es), usando todos los renglones visibles", mensajes.Textos[0]);
@@ -82,7 +82,7 @@ namespace EnvioCorreos_ProfFaltanCalifs.Tests
                     Assert.DoesNotContain("Geometría", correos[0].Html);
                     Assert.Contains("cid:logo-jalvivio", correos[0].Html);
 
-                    string log = Directory.GetFiles(ESCRITORIO, "ErroresEnvioCorreos_*.txt").Where(a => File.GetLastWriteTime(a) >= inicio).Single();
+                    string log = Directory.GetFiles(ESCRITORIO, "ErroresEnvioCorreos_*.txt").Single();
                     Assert.Contains("Ortiz Ramos Carla (RPE 1003): no tiene correo institucional ni personal válido.", File.ReadAllText(log));
                 }
             });
