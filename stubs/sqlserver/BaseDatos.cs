@@ -58,7 +58,8 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// The translated body of a stored procedure, or null when none has that name.
+        /// The T-SQL body of a stored procedure, or null when none has that name; it is translated
+        /// when it runs, like any other statement.
         /// </summary>
         public string Procedimiento(string nombre)
         {
@@ -77,7 +78,7 @@ namespace SqlServerStandIn
             cuerpo = Regex.Replace(cuerpo, @"\bSET\s+NOCOUNT\s+ON\s*;?", "", RegexOptions.IgnoreCase).Trim();
             Match bloque = Regex.Match(cuerpo, @"^BEGIN\b(.*)\bEND$", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             if (bloque.Success) cuerpo = bloque.Groups[1].Value;
-            return TraductorTsql.Traducir(cuerpo.Trim());
+            return cuerpo.Trim();
         }
 
         private static void Ejecutar(NpgsqlConnection conexion, string sql)

@@ -45,11 +45,8 @@ namespace SqlServerStandIn
                 byte[] datos;
                 while (LeerMensaje(out tipo, out datos))
                 {
-                    if (tipo == 0x12) Enviar(RespuestaPrelogin());
-                    else if (tipo == 0x10) Enviar(RespuestaLogin());
-                    else if (tipo == 0x01) Enviar(Ejecutar(LeerLote(datos), new List<Parametro>(), false));
-                    else if (tipo == 0x03) Enviar(EjecutarRpcSeguro(datos));
-                    else if (tipo == 0x06) Enviar(Done(0xFD, 0x0020, 0));
+                    byte[] respuesta = Responder(tipo, datos);
+                    if (respuesta != null) Enviar(respuesta);
                 }
             }
             catch (IOException)
@@ -59,6 +56,28 @@ namespace SqlServerStandIn
             {
                 if (_conexion != null) _conexion.Dispose();
                 _cliente.Close();
+            }
+        }
+
+        /// <summary>
+        /// The response to one message, or null for a message that gets none. Whatever fails while
+        /// reading or running it goes back as an ERROR token, so the client's own error path shows it.
+        /// </summary>
+        private byte[] Responder(byte tipo, byte[] datos)
+        {
+            try
+            {
+                if (tipo == 0x12) return RespuestaPrelogin();
+                if (tipo == 0x10) return RespuestaLogin();
+                if (tipo == 0x01) return Ejecutar(LeerLote(datos), new List<Parametro>(), false);
+                if (tipo == 0x03) return EjecutarRpc(datos);
+                if (tipo == 0x06) return Done(0xFD, 0x0020, 0);
+                return null;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Error: " + ex.Message);
+                return Error(ex.Message, tipo == 0x03);
             }
         }
 
@@ -173,19 +192,6 @@ namespace SqlServerStandIn
         {
             int cabeceras = BitConverter.ToInt32(datos, 0);
             return Encoding.Unicode.GetString(datos, cabeceras, datos.Length - cabeceras);
-        }
-
-        private byte[] EjecutarRpcSeguro(byte[] datos)
-        {
-            try
-            {
-                return EjecutarRpc(datos);
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("Error: " + ex.Message);
-                return Error(ex.Message, true);
-            }
         }
 
         /// <summary>
@@ -346,46 +352,38 @@ namespace SqlServerStandIn
         private byte[] Ejecutar(string sql, List<Parametro> parametros, bool rpc)
         {
             MemoryStream respuesta = new MemoryStream();
-            try
+            if (_conexion == null)
             {
-                if (_conexion == null)
-                {
-                    _conexion = new NpgsqlConnection(_baseDatos.CadenaConexion);
-                    _conexion.Open();
-                }
-                using (NpgsqlCommand comando = new NpgsqlCommand(TraductorTsql.Traducir(sql), _conexion))
-                {
-                    foreach (Parametro parametro in parametros)
-                    {
-                        NpgsqlParameter valor = new NpgsqlParameter(parametro.Nombre, parametro.Tipo);
-                        valor.Value = parametro.Valor;
-                        comando.Parameters.Add(valor);
-                    }
-                    using (NpgsqlDataReader lector = comando.ExecuteReader())
-                    {
-                        do
-                        {
-                            long filas = 0;
-                            if (lector.FieldCount > 0)
-                            {
-                                Type[] tipos = EscribirColumnas(respuesta, lector);
-                                while (lector.Read())
-                                {
-                                    EscribirFila(respuesta, lector, tipos);
-                                    filas++;
-                                }
-                            }
-                            else filas = Math.Max(lector.RecordsAffected, 0);
-                            respuesta.Write(Done(rpc ? (byte)0xFF : (byte)0xFD, rpc ? 0x0011 : 0x0010, filas));
-                        }
-                        while (lector.NextResult());
-                    }
-                }
+                _conexion = new NpgsqlConnection(_baseDatos.CadenaConexion);
+                _conexion.Open();
             }
-            catch (Exception ex)
+            using (NpgsqlCommand comando = new NpgsqlCommand(TraductorTsql.Traducir(sql), _conexion))
             {
-                Console.WriteLine("Error: " + ex.Message + "\n" + sql);
-                return Error(ex.Message, rpc);
+                foreach (Parametro parametro in parametros)
+                {
+                    NpgsqlParameter valor = new NpgsqlParameter(parametro.Nombre, parametro.Tipo);
+                    valor.Value = parametro.Valor;
+                    comando.Parameters.Add(valor);
+                }
+                using (NpgsqlDataReader lector = comando.ExecuteReader())
+                {
+                    do
+                    {
+                        long filas = 0;
+                        if (lector.FieldCount > 0)
+                        {
+                            Type[] tipos = EscribirColumnas(respuesta, lector);
+                            while (lector.Read())
+                            {
+                                EscribirFila(respuesta, lector, tipos);
+                                filas++;
+                            }
+                        }
+                        else filas = Math.Max(lector.RecordsAffected, 0);
+                        respuesta.Write(Done(rpc ? (byte)0xFF : (byte)0xFD, rpc ? 0x0011 : 0x0010, filas));
+                    }
+                    while (lector.NextResult());
+                }
             }
             if (rpc) Fin(respuesta, 0);
             return respuesta.ToArray();

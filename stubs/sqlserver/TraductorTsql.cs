@@ -2,7 +2,6 @@
 // into PostgreSQL, only as far as those statements need.
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace SqlServerStandIn
@@ -100,14 +99,8 @@ namespace SqlServerStandIn
 
         private static int CierreDe(string sql, int abre)
         {
-            int nivel = 0;
-            for (int i = abre; i < sql.Length; i++)
-            {
-                char c = sql[i];
-                if (c == '\'') i = FinDeTexto(sql, i);
-                else if (c == '(') nivel++;
-                else if (c == ')' && --nivel == 0) return i;
-            }
+            int cierra = FinDeConsulta(sql, abre + 1);
+            if (cierra < sql.Length && sql[cierra] == ')') return cierra;
             throw new FormatException("Paréntesis sin cerrar en: " + sql.Substring(abre));
         }
 
