@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -73,6 +74,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
             public TipoExamenItem Tipo;
             public bool MostrarIngles;
             public bool MostrarListaSolicitados;
+            public DateTime FechaHoraInscripcion;
         }
 
         /// <summary>

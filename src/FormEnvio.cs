@@ -160,6 +160,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
             dateTimePickerFechaInscripcion.Format = DateTimePickerFormat.Short;
             dateTimePickerFechaInscripcion.Location = new Point(220, 117);
             dateTimePickerFechaInscripcion.Size = new Size(145, 23);
+            dateTimePickerFechaInscripcion.ValueChanged += comboBoxFiltro_SelectedIndexChanged;
             dateTimePickerFechaInscripcion.Visible = listas;
 
             Label horaInscripcionLabel = new Label();
@@ -180,6 +181,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
             checkBoxMostrarIngles.BackColor = Color.FromArgb(231, 233, 240);
             checkBoxMostrarIngles.Location = new Point(430, 120);
             checkBoxMostrarIngles.Text = "Mostrar Inglés";
+            checkBoxMostrarIngles.CheckedChanged += comboBoxFiltro_SelectedIndexChanged;
 
             buttonConsultar = new Button();
             buttonConsultar.Location = listas ? new Point(525, 114) : new Point(645, 114);
@@ -880,10 +882,8 @@ namespace EnvioCorreos_ProfFaltanCalifs
             }
             string texto = _modalidad == ModalidadEnvio.ListasDeAsistencia ? "Consultando alumnos inscritos..." : "Consultando calificaciones pendientes...";
             bool mostrarIngles = checkBoxMostrarIngles.Checked;
-            // Taken on the UI thread; PrepararTablaParaGrid reads this selection again inside the
-            // worker.
             bool mostrarListaSolicitados = EsListaSolicitadosPorMesSeleccionada();
-            ConsultaArgs args = new ConsultaArgs { Ciclo = ciclo, Tipo = tipo, MostrarIngles = mostrarIngles, MostrarListaSolicitados = mostrarListaSolicitados };
+            ConsultaArgs args = new ConsultaArgs { Ciclo = ciclo, Tipo = tipo, MostrarIngles = mostrarIngles, MostrarListaSolicitados = mostrarListaSolicitados, FechaHoraInscripcion = ObtenerFechaHoraInscripcion() };
             MostrarCarga(texto);
             HabilitarControles(false);
 
@@ -891,15 +891,14 @@ namespace EnvioCorreos_ProfFaltanCalifs
             worker.DoWork += delegate(object workerSender, DoWorkEventArgs workerArgs)
             {
                 ConsultaArgs work = (ConsultaArgs)workerArgs.Argument;
-                // The attendance path reads the date and hour controls, and
-                // EjecutarExamenesSolicitados sets _alumnosGrupos, both from the worker thread.
-                DataTable data = _modalidad == ModalidadEnvio.ListasDeAsistencia ? EjecutarListasDeAsistencia(work.Ciclo) : EjecutarFaltantes(work.Ciclo, work.Tipo, work.MostrarIngles, work.MostrarListaSolicitados);
+                // EjecutarExamenesSolicitados sets _alumnosGrupos from the worker thread.
+                DataTable data = _modalidad == ModalidadEnvio.ListasDeAsistencia ? EjecutarListasDeAsistencia(work.Ciclo, work.FechaHoraInscripcion) : EjecutarFaltantes(work.Ciclo, work.Tipo, work.MostrarIngles, work.MostrarListaSolicitados);
                 // Only the pending-grades results need mail addresses attached; the attendance
                 // query already returns them.
                 if (_modalidad == ModalidadEnvio.FaltanCalificaciones) AgregarCorreosProfesores(data);
                 // Derived columns are filled before binding so the grid and the search filter have
                 // them from the start.
-                PrepararTablaParaGrid(data);
+                PrepararTablaParaGrid(data, work.MostrarListaSolicitados);
                 workerArgs.Result = data;
             };
             worker.RunWorkerCompleted += delegate(object completedSender, RunWorkerCompletedEventArgs completedArgs)
@@ -1111,9 +1110,8 @@ namespace EnvioCorreos_ProfFaltanCalifs
         /// Lists groups that gained enrollments at or after the chosen date and hour. The
         /// per-student table for the mails is loaded first, in the same worker call.
         /// </summary>
-        private DataTable EjecutarListasDeAsistencia(CicloItem ciclo)
+        private DataTable EjecutarListasDeAsistencia(CicloItem ciclo, DateTime fecha)
         {
-            DateTime fecha = ObtenerFechaHoraInscripcion();
             _alumnosGrupos = ObtenerAlumnosInscritosDesde(ciclo, fecha);
             // Only schedule rows with clave_materia_estatus 1 or 2 count. Both counts are
             // COUNT(ai.clave_unica), so "pending" equals "total", and a group with several
@@ -1243,7 +1241,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
         /// count reads "pendientes de total" (for example "3 de 12") only for pending lists;
         /// otherwise it is the bare count.
         /// </summary>
-        private void PrepararTablaParaGrid(DataTable resultados)
+        private void PrepararTablaParaGrid(DataTable resultados, bool mostrarListaSolicitados)
         {
             if (!resultados.Columns.Contains("pendientes_texto")) resultados.Columns.Add("pendientes_texto", typeof(string));
             if (!resultados.Columns.Contains("busqueda_normalizada")) resultados.Columns.Add("busqueda_normalizada", typeof(string));
@@ -1252,7 +1250,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
                 // Assumes numero_de_alumnos is never DBNull; a null count throws here.
                 int pendientes = Convert.ToInt32(resultados.Rows[i]["numero_de_alumnos"]);
                 int total = resultados.Columns.Contains("n_inscritos") ? Convert.ToInt32(resultados.Rows[i]["n_inscritos"]) : pendientes;
-                resultados.Rows[i]["pendientes_texto"] = _modalidad == ModalidadEnvio.ListasDeAsistencia ? pendientes.ToString() : (EsListaSolicitadosPorMesSeleccionada() ? pendientes.ToString() : pendientes + " de " + total);
+                resultados.Rows[i]["pendientes_texto"] = _modalidad == ModalidadEnvio.ListasDeAsistencia ? pendientes.ToString() : (mostrarListaSolicitados ? pendientes.ToString() : pendientes + " de " + total);
                 resultados.Rows[i]["busqueda_normalizada"] = QuitaAcentos(resultados.Rows[i]["nombre_profesor"].ToString() + " " + resultados.Rows[i]["nombre_materia"].ToString() + " " + resultados.Rows[i]["clave_habitat"].ToString() + " " + resultados.Rows[i]["clave_grupo"].ToString() + " " + resultados.Rows[i]["rpe_profesor"].ToString());
             }
         }
@@ -1368,7 +1366,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
         /// </summary>
         private DataGridViewRow ObtenerRenglonParaVistaPrevia(DataGridViewRow[] renglones)
         {
-            if (dataGridViewResultados.CurrentRow != null && !dataGridViewResultados.CurrentRow.IsNewRow && dataGridViewResultados.CurrentRow.Visible) return dataGridViewResultados.CurrentRow;
+            if (dataGridViewResultados.CurrentRow != null && Array.IndexOf(renglones, dataGridViewResultados.CurrentRow) >= 0) return dataGridViewResultados.CurrentRow;
             foreach (DataGridViewRow row in dataGridViewResultados.SelectedRows)
             {
                 if (row != null && !row.IsNewRow && row.Visible) return row;
@@ -1469,8 +1467,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
                 AgregarLogo(view, ObtenerLogoFacultadBytes(), CID_LOGO_FACULTAD);
                 mail.AlternateViews.Add(view);
                 // The SmtpClient is created per message and uses the default port and credentials.
-                SmtpClient smtp = new SmtpClient("correo.escuela.example");
-                smtp.Send(mail);
+                using (SmtpClient smtp = new SmtpClient("correo.escuela.example")) smtp.Send(mail);
             }
         }
 
@@ -2031,9 +2028,9 @@ namespace EnvioCorreos_ProfFaltanCalifs
                 List<string> condiciones = new List<string>();
                 for (int i = 0; i < partes.Length; i++)
                 {
-                    // Doubled quotes keep the RowFilter valid. LIKE wildcards such as * or [ are
-                    // still read as wildcards.
-                    string parte = partes[i].Replace("'", "''");
+                    // Doubled quotes keep the RowFilter valid; wildcards and brackets go inside
+                    // brackets, so LIKE reads them as plain characters.
+                    string parte = Regex.Replace(partes[i], @"[\*%\[\]]", "[$0]").Replace("'", "''");
                     condiciones.Add("busqueda_normalizada LIKE '%" + parte + "%'");
                 }
                 _vistaResultados.RowFilter = string.Join(" AND ", condiciones.ToArray());

@@ -231,6 +231,10 @@ namespace EnvioCorreos_ProfFaltanCalifs.Tests
                     Assert.False(grid.Columns["desc_tipo_examen"].Visible);
                     Assert.Equal(new[] { "ana.garcia@escuela.example", "bruno.nunez@escuela.example", "bruno.nunez@escuela.example", "" }, Columna(grid, "email_jalvivio"));
                     Assert.Equal("Grupos: 4   Profesores: 3   Alumnos: 4", Campo<Label>(forma, "labelResumen").Text);
+
+                    // Another cutoff date discards the list built for the old one.
+                    Campo<DateTimePicker>(forma, "dateTimePickerFechaInscripcion").Value = new DateTime(2025, 2, 4);
+                    Assert.Null(grid.DataSource);
                 }
             });
         }
