@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -61,8 +63,8 @@ namespace EnvioCorreos_ProfFaltanCalifs
         /// </summary>
         private class DatosIniciales
         {
-            public System.Data.DataTable Facultad;
-            public System.Data.DataTable Ciclos;
+            public DataTable Facultad;
+            public DataTable Ciclos;
         }
 
         /// <summary>
@@ -84,7 +86,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
         private class ResultadoEnvioCorreos
         {
             public int Enviados;
-            public System.Collections.Generic.List<string> Fallidos = new System.Collections.Generic.List<string>();
+            public List<string> Fallidos = new List<string>();
         }
 
         /// <summary>
@@ -138,7 +140,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
                 if (actual > progressBar.Maximum) actual = progressBar.Maximum;
                 progressBar.Value = actual;
                 labelEstado.Text = "Enviando " + actual + " de " + total + "\r\n" + profesor;
-                System.Windows.Forms.Application.DoEvents();
+                Application.DoEvents();
             }
         }
 

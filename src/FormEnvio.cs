@@ -1550,7 +1550,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
             string mensaje = Html(textBoxMensaje.Text).Replace("\r\n", "<br />").Replace("\n", "<br />");
             string facultad = Html(ObtenerDatoFacultad("nombre").Replace("-", " "));
             string tituloEntrega = Html(ObtenerTituloEntrega());
-            string fechaEnvio = Html(System.DateTime.Now.ToString("dd/MM/yyyy HH:mm"));
+            string fechaEnvio = Html(DateTime.Now.ToString("dd/MM/yyyy HH:mm"));
             bool listaSolicitados = EsListaSolicitadosPorMesSeleccionada();
             // Loads the per-student grades on demand if the query ran with the full list turned
             // off.
