@@ -93,8 +93,8 @@ namespace EnvioCorreos_ProfFaltanCalifs
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
 
-            TextBox titleLabel = CrearTitulo(listas ? "ENVÍO DE CORREOS A PROFESORES CON" : "CONSULTA DE PROFESORES QUE", 12);
-            TextBox subtitleLabel = CrearTitulo(listas ? "ALUMNOS INSCRITOS A PARTIR DE UNA FECHA" : "FALTAN DE ENTREGAR CALIFICACIONES", 44);
+            TextBox tituloTextBox = CrearTitulo(listas ? "ENVÍO DE CORREOS A PROFESORES CON" : "CONSULTA DE PROFESORES QUE", 12);
+            TextBox subtituloTextBox = CrearTitulo(listas ? "ALUMNOS INSCRITOS A PARTIR DE UNA FECHA" : "FALTAN DE ENTREGAR CALIFICACIONES", 44);
 
             Panel filtroPanel = new Panel();
             filtroPanel.BackColor = Color.FromArgb(231, 233, 240);
@@ -306,8 +306,8 @@ namespace EnvioCorreos_ProfFaltanCalifs
             radioButtonEnviarSeleccionados.Text = "Enviar solo renglones seleccionados";
 
             Controls.Add(filtroPanel);
-            Controls.Add(titleLabel);
-            Controls.Add(subtitleLabel);
+            Controls.Add(tituloTextBox);
+            Controls.Add(subtituloTextBox);
             Controls.Add(cicloLabel);
             Controls.Add(comboBoxCiclo);
             Controls.Add(tipoExamenLabel);
@@ -389,21 +389,21 @@ namespace EnvioCorreos_ProfFaltanCalifs
         /// </summary>
         private TextBox CrearTitulo(string texto, int y)
         {
-            TextBox label = new TextBox();
-            label.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-            label.BackColor = Color.FromArgb(214, 221, 231);
-            label.BorderStyle = BorderStyle.None;
-            label.Cursor = Cursors.Arrow;
-            label.Font = new Font("Arial", 20.25F, FontStyle.Bold, GraphicsUnit.Point, 0);
-            label.ForeColor = Color.Black;
-            label.Location = new Point(13, y);
-            label.ReadOnly = true;
-            label.Size = new Size(1074, 32);
-            label.TabStop = false;
-            label.Text = texto;
-            label.TextAlign = HorizontalAlignment.Center;
-            label.Enter += titulo_Enter;
-            return label;
+            TextBox titulo = new TextBox();
+            titulo.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+            titulo.BackColor = Color.FromArgb(214, 221, 231);
+            titulo.BorderStyle = BorderStyle.None;
+            titulo.Cursor = Cursors.Arrow;
+            titulo.Font = new Font("Arial", 20.25F, FontStyle.Bold, GraphicsUnit.Point, 0);
+            titulo.ForeColor = Color.Black;
+            titulo.Location = new Point(13, y);
+            titulo.ReadOnly = true;
+            titulo.Size = new Size(1074, 32);
+            titulo.TabStop = false;
+            titulo.Text = texto;
+            titulo.TextAlign = HorizontalAlignment.Center;
+            titulo.Enter += titulo_Enter;
+            return titulo;
         }
 
         private void EstilizarBoton(Button button)
