@@ -160,7 +160,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
             dateTimePickerFechaInscripcion.Format = DateTimePickerFormat.Short;
             dateTimePickerFechaInscripcion.Location = new Point(220, 117);
             dateTimePickerFechaInscripcion.Size = new Size(145, 23);
-            dateTimePickerFechaInscripcion.ValueChanged += comboBoxFiltro_SelectedIndexChanged;
+            dateTimePickerFechaInscripcion.ValueChanged += filtro_Changed;
             dateTimePickerFechaInscripcion.Visible = listas;
 
             Label horaInscripcionLabel = new Label();
@@ -173,7 +173,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
             comboBoxHoraInscripcion.DropDownStyle = ComboBoxStyle.DropDownList;
             comboBoxHoraInscripcion.Location = new Point(385, 117);
             comboBoxHoraInscripcion.Size = new Size(120, 23);
-            comboBoxHoraInscripcion.SelectedIndexChanged += comboBoxFiltro_SelectedIndexChanged;
+            comboBoxHoraInscripcion.SelectedIndexChanged += filtro_Changed;
             comboBoxHoraInscripcion.Visible = listas;
 
             checkBoxMostrarIngles = new CheckBox();
@@ -181,7 +181,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
             checkBoxMostrarIngles.BackColor = Color.FromArgb(231, 233, 240);
             checkBoxMostrarIngles.Location = new Point(430, 120);
             checkBoxMostrarIngles.Text = "Mostrar Inglés";
-            checkBoxMostrarIngles.CheckedChanged += comboBoxFiltro_SelectedIndexChanged;
+            checkBoxMostrarIngles.CheckedChanged += filtro_Changed;
 
             buttonConsultar = new Button();
             buttonConsultar.Location = listas ? new Point(525, 114) : new Point(645, 114);
@@ -626,7 +626,7 @@ namespace EnvioCorreos_ProfFaltanCalifs
             LimpiarResultadosPorCambioFiltro();
         }
 
-        private void comboBoxFiltro_SelectedIndexChanged(object sender, EventArgs e)
+        private void filtro_Changed(object sender, EventArgs e)
         {
             LimpiarResultadosPorCambioFiltro();
         }
